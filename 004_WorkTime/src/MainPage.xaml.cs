@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using System.Collections.ObjectModel;
 using System.Data.Linq;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
@@ -70,8 +69,8 @@ namespace WorkTime
 
         private void ApplicationBarIconButton_CheckInOut_Click(object sender, EventArgs e)
         {
-            if (_workItem.Status == Status.CheckIn) {
-                _workItem.Status = Status.CheckOut;
+            if (_workItem.Status == Status.Working) {
+                _workItem.Status = Status.Holding;
                 // Elapsed time is added only at check-out, so the stored total excludes the
                 // current session while checked in. Example: 5,000 ticks stored, checked in at
                 // tick 1,000, checked out at tick 4,000 gives 8,000.
@@ -81,7 +80,7 @@ namespace WorkTime
                 _spentTimeTimer.Stop();
             }
             else {
-                _workItem.Status = Status.CheckIn;
+                _workItem.Status = Status.Working;
                 _workItem.CheckInDateTicks = System.DateTime.Now.Ticks;
                 _spentTimeTimer.Start();
             }
@@ -178,9 +177,9 @@ namespace WorkTime
         {
             foreach (ApplicationBarIconButton btn in ApplicationBar.Buttons) {
                 if (btn.Text == "check-out" || btn.Text == "check-in") {
-                    btn.Text = _workItem.Status == Status.CheckIn ?
+                    btn.Text = _workItem.Status == Status.Working ?
                         "check-out" : "check-in";
-                    btn.IconUri = new Uri(_workItem.Status == Status.CheckIn ?
+                    btn.IconUri = new Uri(_workItem.Status == Status.Working ?
                         "Content/Images/pause.png" : "Content/Images/play.png", UriKind.Relative);
                 }
             }
@@ -220,7 +219,7 @@ namespace WorkTime
             foreach (Alarm al in oldAlarms) {
                 ScheduledActionService.Remove(al.Name);
             }
-            if (_workItem.BreakAlarmIntervalInMinutes > 0 && _workItem.Status == Status.CheckIn) {
+            if (_workItem.BreakAlarmIntervalInMinutes > 0 && _workItem.Status == Status.Working) {
                 // Four alarms at 1x to 4x the interval, for example at 30, 60, 90 and 120 minutes
                 // for a 30-minute interval.
                 for (int count = 0; count<4; ++count)  {
@@ -292,7 +291,7 @@ namespace WorkTime
 
         private void FillSpentTime()
         {
-            if (_workItem.Status == Status.CheckIn) {
+            if (_workItem.Status == Status.Working) {
                 tbxSpentTime.Text = new TimeSpan(_workItem.SpentTimeTicks
                     + System.DateTime.Now.Ticks - _workItem.CheckInDateTicks).ToString();
                 // The timer is started here as well, so an item that was checked in when opened
