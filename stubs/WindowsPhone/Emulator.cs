@@ -35,12 +35,12 @@ namespace WindowsPhone
         /// </summary>
         public Emulator(Assembly app, TextWriter screen)
         {
-            Current = this;
             this.app = app;
             this.screen = TextWriter.Synchronized(screen);
             Manifest = ReadResource(app, "Properties/WMAppManifest.xml");
             Dispatcher = new Dispatcher(OnUnhandledException);
             Tiles.Add(new ShellTile(new Uri("/", UriKind.Relative), new StandardTileData { Title = (string)Manifest.Element("App").Attribute("Title") }));
+            Current = this;
         }
 
         public static Emulator Current { get; private set; }
@@ -62,7 +62,7 @@ namespace WindowsPhone
             {
                 phone.Execute(line);
             }
-            phone.Dispatcher.Invoke(phone.Close);
+            phone.Execute("exit");
         }
 
         internal static XElement ReadResource(Assembly assembly, string path)
@@ -95,12 +95,15 @@ namespace WindowsPhone
                         return;
                     case "wait":
                         Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture)));
-                        return;
+                        break;
                     case "agent":
                         RunAgent(rest);
                         break;
                     case "start":
                         Dispatcher.Invoke(PrintStart);
+                        return;
+                    case "exit":
+                        Dispatcher.Invoke(Close);
                         return;
                     default:
                         Dispatcher.Invoke(() => Command(words[0], rest));

@@ -91,14 +91,12 @@ namespace System.Windows
         /// </summary>
         public DependencyObject()
         {
+            Dispatcher = Emulator.Current.Dispatcher;
             if (!Dispatcher.CheckAccess())
                 throw new UnauthorizedAccessException("Invalid cross-thread access.");
         }
 
-        public Dispatcher Dispatcher
-        {
-            get { return Emulator.Current.Dispatcher; }
-        }
+        public Dispatcher Dispatcher { get; private set; }
     }
 
     public class UIElement : DependencyObject

@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using FlickrPhotos;
+using WindowsPhone;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The stand-in phone with one app installed, on a cleared isolated store; Do types commands
+    /// as a user would and returns what the phone printed meanwhile.
+    /// </summary>
+    public sealed class PhoneSession : IDisposable
+    {
+        readonly StringWriter screen = new StringWriter();
+
+        public PhoneSession(Assembly app)
+        {
+            if (app == typeof(FlickrPhotos.App).Assembly)
+                ImageManager.Instance.Clear();
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                foreach (string file in store.GetFileNames("*"))
+                    store.DeleteFile(file);
+                foreach (string folder in store.GetDirectoryNames("*"))
+                    Directory.Delete(Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, folder), true);
+            }
+            Phone = new Emulator(app, screen);
+        }
+
+        public Emulator Phone { get; private set; }
+
+        public string Do(params string[] commands)
+        {
+            int start = screen.GetStringBuilder().Length;
+            foreach (string command in commands)
+                Phone.Execute(command);
+            lock (screen)
+                return screen.GetStringBuilder().ToString(start, screen.GetStringBuilder().Length - start);
+        }
+
+        public void Dispose()
+        {
+            Phone.Execute("exit");
+        }
+    }
+
+    /// <summary>
+    /// stubs/FlickrServer, started once in this process on a free loopback port; the proxy setting
+    /// points the code's fixed Flickr addresses at it, or at a port where nothing answers.
+    /// </summary>
+    public static class FlickrStandIn
+    {
+        static readonly Lazy<int> port = new Lazy<int>(Start);
+
+        public static void Up()
+        {
+            PointProxyAt(port.Value);
+        }
+
+        public static void Down()
+        {
+            PointProxyAt(FreePort());
+        }
+
+        public static void PointProxyAt(int proxyPort)
+        {
+            HttpClient.DefaultProxy = WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + proxyPort);
+        }
+
+        public static byte[] Photo(string id)
+        {
+            return File.ReadAllBytes(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "photos"), id + "_*.jpg")[0]);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return free;
+        }
+
+        static int Start()
+        {
+            int free = FreePort();
+            MethodInfo main = Assembly.Load("FlickrServer").EntryPoint;
+            new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", "http://127.0.0.1:" + free } })) { IsBackground = true }.Start();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", free))
+                        return free;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("The Flickr stand-in did not start");
+        }
+    }
+}
