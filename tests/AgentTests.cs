@@ -125,6 +125,7 @@ namespace Tests
                 Assert.False(images.Add("A again", "u", "http://farm1.static.flickr.com/1/1_a_z.jpg", "http://other"));
                 images.Add("B", "u", "http://farm1.static.flickr.com/1/2_b_z.jpg", "http://farm1.static.flickr.com/1/2_b.jpg");
                 images.Add("C", "u", "http://farm1.static.flickr.com/1/3_c_z.jpg", "http://farm1.static.flickr.com/1/3_c.jpg");
+                images.SetCurrentImage(images.GetAllItems()[0]);
 
                 Assert.Equal("C", images.GetPrevItem().Title);
                 Assert.Equal("A", images.GetNextItem().Title);
