@@ -133,7 +133,7 @@ namespace Tests
             FlickrStandIn.Up();
             using (var phone = new PhoneSession(typeof(FlickrPhotos.App).Assembly))
             {
-                phone.Do("open", "agent Idle", "tap photos");
+                phone.Do("open", "agent Idle", "tap photos", "wait 1");
 
                 string printed = phone.Do("tap lbInterestPhoto 0");
 
@@ -158,7 +158,7 @@ namespace Tests
             FlickrStandIn.Up();
             using (var phone = new PhoneSession(typeof(FlickrPhotos.App).Assembly))
             {
-                phone.Do("open", "agent Idle", "tap photos", "tap lbInterestPhoto 0", "wait 1");
+                phone.Do("open", "agent Idle", "tap photos", "wait 1", "tap lbInterestPhoto 0", "wait 1");
 
                 Assert.Contains("<image " + FlickrStandIn.Photo("5003").Length + " bytes>", phone.Do("tap prev", "wait 1"));
                 Assert.Contains("<image " + FlickrStandIn.Photo("5001").Length + " bytes>", phone.Do("tap next"));
@@ -192,7 +192,7 @@ namespace Tests
             FlickrStandIn.Up();
             using (var phone = new PhoneSession(typeof(FlickrPhotos.App).Assembly))
             {
-                phone.Do("open", "agent Idle", "tap photos");
+                phone.Do("open", "agent Idle", "tap photos", "wait 1");
                 FlickrStandIn.Down();
 
                 string printed = phone.Do("tap lbInterestPhoto 0", "wait 1");

@@ -1,12 +1,14 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using FlickrPhotos;
+using Microsoft.Phone.BackgroundTransfer;
 using WindowsPhone;
 using Xunit;
 
@@ -47,8 +49,13 @@ namespace Tests
                 return screen.GetStringBuilder().ToString(start, screen.GetStringBuilder().Length - start);
         }
 
+        /// <summary>
+        /// Lets the transfers in flight end first, so that none writes into the next test's store.
+        /// </summary>
         public void Dispose()
         {
+            for (int i = 0; i < 50 && BackgroundTransferService.Requests.Any(); i++)
+                Thread.Sleep(100);
             Phone.Execute("exit");
         }
     }

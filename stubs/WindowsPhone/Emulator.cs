@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -221,7 +220,10 @@ namespace WindowsPhone
             Type type = Assembly.Load((string)declared.Attribute("Source")).GetType((string)declared.Attribute("Type"), true);
             var agent = (ScheduledTaskAgent)Activator.CreateInstance(type);
             TimeSpan allowed = task is PeriodicTask ? TimeSpan.FromSeconds(25) : TimeSpan.FromMinutes(10);
-            bool completed = Task.Run(() => agent.Run(task, allowed)).Result;
+            bool completed = false;
+            var run = new Thread(() => completed = agent.Run(task, allowed)) { IsBackground = true };
+            run.Start();
+            run.Join();
             Print("[agent] {0}: {1}", name, completed ? "completed" : "stopped, out of time");
         }
 
@@ -328,14 +330,14 @@ namespace WindowsPhone
             return null;
         }
 
-        static IEnumerable<FrameworkElement> Visible(FrameworkElement element)
+        static IEnumerable<FrameworkElement> Elements(FrameworkElement element, bool visibleOnly)
         {
-            if (element == null || element.Visibility == Visibility.Collapsed)
+            if (element == null || (visibleOnly && element.Visibility == Visibility.Collapsed))
                 yield break;
             yield return element;
             foreach (FrameworkElement child in element.LogicalChildren)
             {
-                foreach (FrameworkElement found in Visible(child))
+                foreach (FrameworkElement found in Elements(child, visibleOnly))
                     yield return found;
             }
         }
@@ -344,9 +346,9 @@ namespace WindowsPhone
         {
             if (Frame == null)
                 throw new CommandException("no app is running");
-            FrameworkElement found = Visible(Frame.Content).FirstOrDefault(e => e.Name == name);
+            FrameworkElement found = Elements(Frame.Content, false).FirstOrDefault(e => e.Name == name);
             if (found == null)
-                throw new CommandException("nothing named '" + name + "' on the screen");
+                throw new CommandException("nothing named '" + name + "' on the page");
             return found;
         }
 
@@ -376,7 +378,7 @@ namespace WindowsPhone
             if (words.Length == 2 && int.TryParse(words[1], out index) && Find(words[0]) is ItemsControl)
                 element = ((ItemsControl)Find(words[0])).ContainerAt(index);
             else
-                element = Visible(page).FirstOrDefault(e => e.Name == target || Shows(e) == target);
+                element = Elements(page, true).FirstOrDefault(e => e.Name == target || Shows(e) == target);
             if (element == null)
                 throw new CommandException("nothing to tap for '" + target + "'");
             for (; element != null; element = element.Parent)
