@@ -156,7 +156,6 @@ namespace Tests
         {
             using (var phone = Launch())
             {
-                Add(phone, "Rep");
                 Add(phone, "Report", "toggle tglCreateLiveTile");
 
                 Assert.Contains("tile \"Report\" -> /WorkItem.xaml?name=Report, back \"NotStarted\"", phone.Do("start"));

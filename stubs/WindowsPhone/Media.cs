@@ -40,12 +40,12 @@ namespace System.Windows.Media.Imaging
         {
         }
 
+        /// <summary>
+        /// A bitmap to be fetched from the address; with no renderer, nothing fetches it.
+        /// </summary>
         public BitmapImage(Uri uriSource)
         {
-            UriSource = uriSource;
         }
-
-        public Uri UriSource { get; set; }
 
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
         public event EventHandler<RoutedEventArgs> ImageOpened;

@@ -11,48 +11,29 @@ using WindowsPhone;
 
 namespace System.Windows.Navigation
 {
-    public enum NavigationMode
-    {
-        New,
-        Back
-    }
-
     public class NavigationEventArgs : EventArgs
     {
-        internal NavigationEventArgs(Uri uri, NavigationMode mode)
+        internal NavigationEventArgs(Uri uri)
         {
             Uri = uri;
-            NavigationMode = mode;
         }
 
         public Uri Uri { get; private set; }
-        public NavigationMode NavigationMode { get; private set; }
     }
 
     public class NavigatingCancelEventArgs : EventArgs
     {
-        internal NavigatingCancelEventArgs(Uri uri, NavigationMode mode)
-        {
-            Uri = uri;
-            NavigationMode = mode;
-        }
-
-        public Uri Uri { get; private set; }
-        public NavigationMode NavigationMode { get; private set; }
         public bool Cancel { get; set; }
     }
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        internal NavigationFailedEventArgs(Uri uri, Exception exception)
+        internal NavigationFailedEventArgs(Exception exception)
         {
-            Uri = uri;
             Exception = exception;
         }
 
-        public Uri Uri { get; private set; }
         public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
     }
 
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
@@ -149,7 +130,7 @@ namespace Microsoft.Phone.Controls
             PhoneApplicationPage page;
             if (Content != null)
             {
-                var leaving = new NavigatingCancelEventArgs(uri, NavigationMode.New);
+                var leaving = new NavigatingCancelEventArgs();
                 Content.OnNavigatingFrom(leaving);
                 if (leaving.Cancel)
                     return;
@@ -160,11 +141,8 @@ namespace Microsoft.Phone.Controls
             }
             catch (Exception ex)
             {
-                var failed = new NavigationFailedEventArgs(uri, ex);
                 if (NavigationFailed != null)
-                    NavigationFailed(this, failed);
-                if (failed.Handled)
-                    return;
+                    NavigationFailed(this, new NavigationFailedEventArgs(ex));
                 throw;
             }
             page.Uri = uri;
@@ -172,10 +150,10 @@ namespace Microsoft.Phone.Controls
             page.NavigationService = new NavigationService(this);
             if (Content != null)
             {
-                Content.OnNavigatedFrom(new NavigationEventArgs(uri, NavigationMode.New));
+                Content.OnNavigatedFrom(new NavigationEventArgs(uri));
                 backStack.Push(Content);
             }
-            Show(page, NavigationMode.New);
+            Show(page);
         }
 
         /// <summary>
@@ -184,22 +162,22 @@ namespace Microsoft.Phone.Controls
         internal bool GoBack()
         {
             Uri target = backStack.Count > 0 ? backStack.Peek().Uri : External;
-            var leaving = new NavigatingCancelEventArgs(target, NavigationMode.Back);
+            var leaving = new NavigatingCancelEventArgs();
             Content.OnNavigatingFrom(leaving);
             if (leaving.Cancel)
                 return true;
-            Content.OnNavigatedFrom(new NavigationEventArgs(target, NavigationMode.Back));
+            Content.OnNavigatedFrom(new NavigationEventArgs(target));
             if (backStack.Count == 0)
                 return false;
-            Show(backStack.Pop(), NavigationMode.Back);
+            Show(backStack.Pop());
             return true;
         }
 
-        void Show(PhoneApplicationPage page, NavigationMode mode)
+        void Show(PhoneApplicationPage page)
         {
             Content = page;
             page.Parent = this;
-            var e = new NavigationEventArgs(page.Uri, mode);
+            var e = new NavigationEventArgs(page.Uri);
             page.OnNavigatedTo(e);
             if (Navigated != null)
                 Navigated(this, e);

@@ -82,8 +82,6 @@ namespace Microsoft.Phone.Shell
 
         public void Delete()
         {
-            if (NavigationUri.ToString() == "/")
-                throw new InvalidOperationException("The primary tile cannot be deleted.");
             lock (Emulator.Current.Tiles)
             {
                 Emulator.Current.Tiles.Remove(this);

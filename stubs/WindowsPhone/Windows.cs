@@ -70,7 +70,6 @@ namespace System.Windows
 
     public class ExceptionRoutedEventArgs : RoutedEventArgs
     {
-        public Exception ErrorException { get; internal set; }
     }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
@@ -125,7 +124,7 @@ namespace System.Windows
 
         public string Name { get; set; }
         public object Tag { get; set; }
-        public FrameworkElement Parent { get; internal set; }
+        internal FrameworkElement Parent { get; set; }
 
         public event RoutedEventHandler Loaded;
 
