@@ -191,7 +191,7 @@ namespace System.Windows.Controls
 
         internal FrameworkElement ContainerAt(int index)
         {
-            return ItemTemplate != null && index < containers.Count ? containers[index] : null;
+            return ItemTemplate != null && index >= 0 && index < containers.Count ? containers[index] : null;
         }
 
         internal override IEnumerable<FrameworkElement> LogicalChildren

@@ -372,13 +372,12 @@ namespace WindowsPhone
                     return;
                 }
             }
-            FrameworkElement element;
             string[] words = target.Split(' ');
             int index;
-            if (words.Length == 2 && int.TryParse(words[1], out index) && Find(words[0]) is ItemsControl)
-                element = ((ItemsControl)Find(words[0])).ContainerAt(index);
-            else
-                element = Elements(page, true).FirstOrDefault(e => e.Name == target || Shows(e) == target);
+            var list = Elements(page, true).FirstOrDefault(e => e.Name == words[0]) as ItemsControl;
+            FrameworkElement element = list != null && words.Length == 2 && int.TryParse(words[1], out index)
+                ? list.ContainerAt(index)
+                : Elements(page, true).FirstOrDefault(e => e.Name == target || Shows(e) == target);
             if (element == null)
                 throw new CommandException("nothing to tap for '" + target + "'");
             for (; element != null; element = element.Parent)
