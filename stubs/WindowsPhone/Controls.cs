@@ -122,22 +122,11 @@ namespace System.Windows.Controls
     [ContentProperty("Content")]
     public class UserControl : Control
     {
-        FrameworkElement content;
-
-        public FrameworkElement Content
-        {
-            get { return content; }
-            set
-            {
-                content = value;
-                if (content != null)
-                    content.Parent = this;
-            }
-        }
+        public FrameworkElement Content { get; set; }
 
         internal override IEnumerable<FrameworkElement> LogicalChildren
         {
-            get { return content != null ? new[] { content } : Enumerable.Empty<FrameworkElement>(); }
+            get { return Content != null ? new[] { Content } : Enumerable.Empty<FrameworkElement>(); }
         }
     }
 
