@@ -68,6 +68,18 @@ namespace FlickrPhotos
             base.OnNavigatedTo(e);
         }
 
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            // The timer runs only while the page is shown; OnNavigatedTo starts a new one on
+            // return.
+            if (timer != null)
+            {
+                timer.Dispose();
+                timer = null;
+            }
+            base.OnNavigatedFrom(e);
+        }
+
         private void OnMainPageLoaded(object sender, RoutedEventArgs e)
         {
             this.Loaded -= OnMainPageLoaded;
@@ -172,6 +184,7 @@ namespace FlickrPhotos
                 // The idle download agent is a ResourceIntensiveTask; the periodic task drives
                 // tile and wallpaper updates.
                 var idleTask = new Microsoft.Phone.Scheduler.ResourceIntensiveTask("Idle");
+                idleTask.Description = "Idle";
                 idleTask.ExpirationTime = DateTime.Now.AddDays(14);
                 ScheduledActionService.Add(idleTask);
 

@@ -143,6 +143,7 @@ namespace FlickrPhotos
                         Log.Add(
                             "BTS Download - StatusCode: " + e.Request.StatusCode + "\r\nException: "
                             + e.Request.TransferError.Message);
+                        ProgressIndicator.Visibility = Visibility.Collapsed;
                     }
                     else
                     {
@@ -283,7 +284,7 @@ namespace FlickrPhotos
                         var filePath = FileHelper.GetFullImagesPath(imageItem.OriginalUrl);
                         var tempFile = FileHelper.GetValidFileName(imageItem.OriginalUrl);
                         // The first argument is the name given in the media library. If neither
-                        // file exists, nothing is saved, yet the message below still appears.
+                        // file exists, nothing is saved and the throw skips the message below.
                         if (FileHelper.Exists(filePath))
                         {
                             library.SavePicture(filePath, stream);
@@ -291,6 +292,10 @@ namespace FlickrPhotos
                         else if (FileHelper.Exists(tempFile))
                         {
                             library.SavePicture(tempFile, stream);
+                        }
+                        else
+                        {
+                            throw new FileNotFoundException(tempFile);
                         }
 
                         stream.Close();

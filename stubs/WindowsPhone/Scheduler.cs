@@ -86,6 +86,9 @@ namespace Microsoft.Phone.Scheduler
             {
                 if (Actions.ContainsKey(action.Name))
                     throw new InvalidOperationException("BNS Error: The action with the same name already exists.");
+                var task = action as ScheduledTask;
+                if (task != null && string.IsNullOrEmpty(task.Description))
+                    throw new ArgumentException("A scheduled task needs a description.");
                 Actions.Add(action.Name, action);
             }
         }
