@@ -94,8 +94,7 @@ namespace Tests
                 string printed = phone.Do("agent Periodic", "start");
 
                 Assert.Equal(2, printed.Split('\n').Count(l => l.StartsWith("tile \"Harbour Lights\"") && l.Contains(@"image isostore:\Shared\ShellContent\farm1.static.flickr.com.1.5002_e5f6a7b8_z.jpg")));
-                Assert.Contains("lock screen: file:", printed);
-                Assert.Contains("5002_e5f6a7b8_z.jpg", printed.Substring(printed.IndexOf("lock screen:")));
+                Assert.Contains("lock screen: ms-appdata:///Local/Shared/ShellContent/farm1.static.flickr.com.1.5002_e5f6a7b8_z.jpg", printed);
                 Assert.Contains("UpdateWallpaper:", Log.ReadLogFile());
                 Assert.Equal("1", FileHelper.ReadFile(Log.ImageIndexFile));
                 phone.Do("agent Periodic", "agent Periodic");
@@ -140,6 +139,43 @@ namespace Tests
                 Assert.Equal(new[] { "A", "B", "C" }, images.GetAllItems().Select(i => i.Title));
                 Assert.Equal("B", images.GetCurrentItem().Title);
                 Assert.Equal(@"\Shared\ShellContent\farm1.static.flickr.com.1.2_b_z.jpg", images.GetCurrentItem().LocalPath);
+            }
+        }
+
+        [Fact]
+        public void ThumbnailDownloadsGoOnAfterACancelledAndAFailedOne()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using (new PhoneSession(typeof(FlickrPhotos.App).Assembly))
+            using (var completed = new ManualResetEvent(false))
+            {
+                ImageManager images = ImageManager.Instance;
+                ImageManager.PhotoDownloadCompletedCallback done = ex => completed.Set();
+                images.OnPhotoDownloadCompleted += done;
+                try
+                {
+                    FlickrStandIn.PointProxyAt(((IPEndPoint)silent.LocalEndpoint).Port);
+                    images.Add("Meadow", "u", "http://farm1.static.flickr.com/1/5003_c9d0e1f2_z.jpg", "http://farm1.static.flickr.com/1/5003_c9d0e1f2.jpg");
+                    images.DownloadImages();
+                    images.Clear();
+                    Thread.Sleep(500);
+                    completed.Reset();
+
+                    FlickrStandIn.Up();
+                    images.Add("Gone", "u", "http://farm1.static.flickr.com/1/9999_00000000_z.jpg", "http://farm1.static.flickr.com/1/9999_00000000.jpg");
+                    images.Add("Meadow", "u", "http://farm1.static.flickr.com/1/5003_c9d0e1f2_z.jpg", "http://farm1.static.flickr.com/1/5003_c9d0e1f2.jpg");
+                    images.DownloadImages();
+
+                    Assert.True(completed.WaitOne(TimeSpan.FromSeconds(10)));
+                    Assert.False(FileHelper.Exists(@"\Shared\ShellContent\farm1.static.flickr.com.1.9999_00000000_z.jpg"));
+                    Assert.Equal(FlickrStandIn.Photo("5003"), Stored(@"\Shared\ShellContent\farm1.static.flickr.com.1.5003_c9d0e1f2_z.jpg"));
+                }
+                finally
+                {
+                    images.OnPhotoDownloadCompleted -= done;
+                    silent.Stop();
+                }
             }
         }
 

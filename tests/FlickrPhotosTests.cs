@@ -67,7 +67,7 @@ namespace Tests
 
                 string printed = phone.Do("tap run periodic agent");
 
-                Assert.Contains("[lock screen] file:", printed);
+                Assert.Contains("[lock screen] ms-appdata:///Local/Shared/ShellContent/farm1.static.flickr.com.1.5002_e5f6a7b8_z.jpg", printed);
                 Assert.DoesNotContain("Tile Update Agent: Never run", phone.Do("wait 1.5"));
                 printed = phone.Do("start");
                 Assert.Equal(2, Count(printed, "tile \"Harbour Lights\""));

@@ -32,8 +32,9 @@ namespace Tests
             {
                 foreach (string file in store.GetFileNames("*"))
                     store.DeleteFile(file);
+                string root = (string)typeof(IsolatedStorageFile).GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(store);
                 foreach (string folder in store.GetDirectoryNames("*"))
-                    Directory.Delete(Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, folder), true);
+                    Directory.Delete(Path.Combine(root, folder), true);
             }
             Phone = new Emulator(app, screen);
         }

@@ -51,19 +51,26 @@ namespace FlickrPhotos
 
 		/// <summary>
 		/// Assumes the finished download belongs to downloadList[0]; downloads run one at a time,
-		/// so queue order matches request order. Reading e.Result throws if the request failed or
-		/// was cancelled.
+		/// so queue order matches request order. A cancelled download is ignored, since Clear has
+		/// emptied the queue; a failed one leaves the queue with no file written.
 		/// </summary>
 		void OnReadCompleted (object sender, OpenReadCompletedEventArgs e)
 		{
 			ImageItem item;
 			lock (downloadList)
 			{
+				if (e.Cancelled)
+				{
+					return;
+				}
 				item = downloadList[0];
 				downloadList.RemoveAt(0);
-				Log.Add("Photo downloaded, {0} left", downloadList.Count);
-				FileHelper.WriteStream(item.LocalPath, e.Result);
-				OnPhotoDownloaded(item);
+				if (e.Error == null)
+				{
+					Log.Add("Photo downloaded, {0} left", downloadList.Count);
+					FileHelper.WriteStream(item.LocalPath, e.Result);
+					OnPhotoDownloaded(item);
+				}
 				if (downloadList.Count > 0)
 				{
         			wc.OpenReadAsync(new System.Uri(downloadList[0].ThumbnailUrl));
@@ -250,8 +257,8 @@ namespace FlickrPhotos
 		}
 
 		/// <summary>
-		/// Cancelling raises OpenReadCompleted with a cancelled result, which then tries to dequeue
-		/// from the now-empty list. The index file is left behind.
+		/// Cancelling raises OpenReadCompleted with a cancelled result, which the handler ignores.
+		/// The index file is left behind.
 		/// </summary>
 		public void Clear()
 		{

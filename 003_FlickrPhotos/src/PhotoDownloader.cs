@@ -18,9 +18,6 @@ namespace FlickrPhotos
 
         public PhotoDownloader()
         {
-            // Subscribes at construction, so ImageManager downloads started before Start also end
-            // up raising this instance's completion.
-            ImageManager.Instance.OnPhotoDownloadCompleted += new ImageManager.PhotoDownloadCompletedCallback(MyPhotoDownloadCompleted);
         }
 
         private void MyPhotoDownloadCompleted(Exception ex)
@@ -50,6 +47,9 @@ namespace FlickrPhotos
                 // Saves the queue before downloading so the items survive if the agent is stopped
                 // mid-download.
                 ImageManager.Instance.Save();
+                // Subscribes only here, as the new list is queued, so downloads resumed before Start
+                // cannot complete this instance early, and a search error leaves nothing subscribed.
+                ImageManager.Instance.OnPhotoDownloadCompleted += new ImageManager.PhotoDownloadCompletedCallback(MyPhotoDownloadCompleted);
                 ImageManager.Instance.DownloadImages();
             }
             else

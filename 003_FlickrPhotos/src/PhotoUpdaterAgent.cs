@@ -6,7 +6,6 @@ namespace FlickrPhotos
     using Microsoft.Phone.Scheduler;
     using Microsoft.Phone.Shell;
     using Windows.Phone.System.UserProfile;
-    using Windows.Storage;
 
     /// <summary>
     /// Handles two scheduled tasks by name: the idle task downloads photos, any other task
@@ -128,9 +127,10 @@ namespace FlickrPhotos
                     // Skips SetImageUri when the lock screen already shows this item.
                     if (nextFilePath != currentFileName)
                     {
-                        // LocalPath is appended straight after the local folder path, so it must
-                        // carry its own leading separator.
-                        Uri uri = new Uri(string.Format("file:///{0}{1}", ApplicationData.Current.LocalFolder.Path, nextFilePath), UriKind.Absolute);
+                        // The lock screen takes images of the app's local folder by ms-appdata only;
+                        // LocalPath is appended straight after "Local", so it must carry its own
+                        // leading separator.
+                        Uri uri = new Uri(string.Format("ms-appdata:///Local{0}", nextFilePath), UriKind.Absolute);
 
                         try
                         {

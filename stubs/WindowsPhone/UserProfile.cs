@@ -1,9 +1,6 @@
-// Stands in for the phone's lock screen (Windows.Phone.System.UserProfile) and the app's local
-// folder (Windows.Storage), which is the folder of the app's isolated storage.
+// Stands in for the phone's lock screen (Windows.Phone.System.UserProfile).
 using System;
-using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using WindowsPhone;
 
@@ -48,38 +45,11 @@ namespace Windows.Phone.System.UserProfile
         {
             if (!Emulator.Current.LockScreenProvider)
                 throw new InvalidOperationException("The app is not the lock screen provider.");
+            // The lock screen shows an image of the app's package or of its local folder only.
+            if (uri.Scheme != "ms-appx" && uri.Scheme != "ms-appdata")
+                throw new ArgumentException("The lock screen takes ms-appx:/// and ms-appdata:///Local/ images only: " + uri);
             Emulator.Current.LockScreenImage = uri;
             Emulator.Current.Print("[lock screen] {0}", uri);
-        }
-    }
-}
-
-namespace Windows.Storage
-{
-    public class StorageFolder
-    {
-        public string Path { get; internal set; }
-    }
-
-    public class ApplicationData
-    {
-        static readonly ApplicationData current = new ApplicationData();
-
-        public static ApplicationData Current
-        {
-            get { return current; }
-        }
-
-        public StorageFolder LocalFolder
-        {
-            get
-            {
-                using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-                {
-                    var root = typeof(IsolatedStorageFile).GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance);
-                    return new StorageFolder { Path = (string)root.GetValue(store) };
-                }
-            }
         }
     }
 }
