@@ -90,6 +90,11 @@ namespace Tests
                 Assert.Contains("tbxEstimateTime: [5]", Screen(phone.Do("tap Report")));
                 using (var db = new WorkItemDataContext())
                     Assert.Equal(TimeSpan.FromHours(5).Ticks, db.WorkeItems.Single().EstimatedTimeTicks);
+
+                string list = Screen(phone.Do("type tbxWorkItemName Final", "type tbxEstimateTime 2.5", "back"));
+                Assert.Contains("Final", list);
+                Assert.DoesNotContain("Report", list);
+                Assert.Contains("tbxEstimateTime: [2.5]", Screen(phone.Do("tap Final")));
             }
         }
 
@@ -121,12 +126,15 @@ namespace Tests
             using (var phone = Launch())
             {
                 Add(phone, "Report", "pick lpkBreakAlarm 2", "pick lpkBreakAlarmSound 1", "tap check-in");
+                string id;
+                using (var db = new WorkItemDataContext())
+                    id = db.WorkeItems.Single().ID;
 
                 string start = phone.Do("start");
                 for (int i = 0; i < 4; i++)
                 {
                     string at = DateTime.Now.AddMinutes(60 * (i + 1)).ToString("yyyy-MM-dd HH:mm");
-                    Assert.Contains("alarm WorkBreakAlarm" + i + " at " + at + ": \"Stand up and have a rest\", sound content/sounds/Ring02.wma", start);
+                    Assert.Contains("alarm WorkBreakAlarm" + id + i + " at " + at + ": \"Stand up and have a rest\", sound content/sounds/Ring02.wma", start);
                 }
 
                 phone.Do("tap Report", "tap check-out", "back");
@@ -142,12 +150,20 @@ namespace Tests
             {
                 DateTime due = DateTime.Now.AddHours(9);
                 Add(phone, "Report", "date dtpDueDate " + due.ToString("yyyy-MM-dd HH:mm"));
+                Add(phone, "Review", "date dtpDueDate " + due.AddHours(1).ToString("yyyy-MM-dd HH:mm"));
+                string id;
+                using (var db = new WorkItemDataContext())
+                    id = db.WorkeItems.Single(i => i.Name == "Report").ID;
 
-                Assert.Contains("reminder DueTimeReminder at " + due.AddHours(-8).ToString("yyyy-MM-dd HH:mm") + ": Due Time Reminder: \"Due time for work: Report\" -> /WorkItem.xaml?name=Report", phone.Do("start"));
+                string start = phone.Do("start");
+                Assert.Contains("reminder DueTimeReminder" + id + " at " + due.AddHours(-8).ToString("yyyy-MM-dd HH:mm") + ": Due Time Reminder: \"Due time for work: Report\" -> /WorkItem.xaml?name=Report", start);
+                Assert.Contains("\"Due time for work: Review\"", start);
 
                 phone.Do("tap Report", "date dtpDueDate " + DateTime.Now.AddHours(7).ToString("yyyy-MM-dd HH:mm"), "back");
 
-                Assert.DoesNotContain("reminder ", phone.Do("start"));
+                start = phone.Do("start");
+                Assert.DoesNotContain("Due time for work: Report", start);
+                Assert.Contains("\"Due time for work: Review\"", start);
             }
         }
 
@@ -156,14 +172,21 @@ namespace Tests
         {
             using (var phone = Launch())
             {
-                Add(phone, "Report", "toggle tglCreateLiveTile");
+                Add(phone, "R&D", "toggle tglCreateLiveTile");
 
-                Assert.Contains("tile \"Report\" -> /WorkItem.xaml?name=Report, back \"NotStarted\"", phone.Do("start"));
-                Assert.Contains("tbxWorkItemName: [Report]", Screen(phone.Do("open Report")));
+                Assert.Contains("tile \"R&D\" -> /WorkItem.xaml?name=R%26D, back \"NotStarted\"", phone.Do("start"));
+                Assert.Contains("tbxWorkItemName: [R&D]", Screen(phone.Do("open R&D")));
 
-                phone.Do("toggle tglCreateLiveTile", "back");
+                phone.Do("type tbxWorkItemName Final", "back");
+                Assert.Contains("tbxWorkItemName: [New work item]", Screen(phone.Do("open R&D")));
+                phone.Do("type tbxWorkItemName Notes", "back");
+                string list = Screen(phone.Do("open WorkTime"));
+                Assert.Contains("Final", list);
+                Assert.Contains("Notes", list);
 
-                Assert.DoesNotContain("tile \"Report\"", phone.Do("start"));
+                phone.Do("open Final", "toggle tglCreateLiveTile", "back");
+
+                Assert.DoesNotContain("tile \"Final\"", phone.Do("start"));
             }
         }
 

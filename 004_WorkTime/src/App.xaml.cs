@@ -59,7 +59,7 @@ namespace WorkTime
         private void Application_Launching(object sender, LaunchingEventArgs e)
         {
             // The agent is removed and added again on every launch, which keeps it registered even
-            // if it expired or was disabled since the last run.
+            // if it expired since the last run.
             PeriodicTask periodicTask = new PeriodicTask(c_agentName);
             periodicTask.Description = "WorkTime Periodic Agent";
             // If the existing task is available, remove it and add the new one. 
@@ -67,8 +67,14 @@ namespace WorkTime
                 ScheduledActionService.Remove(c_agentName);
 
             // Add throws if an action with the same name is still scheduled, so the Find and
-            // Remove above must run first.
-            ScheduledActionService.Add(periodicTask);
+            // Remove above must run first. It also throws when the user has turned background
+            // agents off for the app or the phone's agent limit is reached; the app runs on
+            // without its agent then.
+            try {
+                ScheduledActionService.Add(periodicTask);
+            }
+            catch (System.InvalidOperationException) {
+            }
         }
 
         // Code to execute when the application is activated (brought to foreground)

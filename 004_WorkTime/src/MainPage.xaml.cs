@@ -46,6 +46,10 @@ namespace WorkTime
             {
                 _newInstance = false;
             }
+            // A fresh context on each visit, so rows changed on WorkItem are read as stored, not
+            // as this context last cached them.
+            workItemDb.Dispose();
+            workItemDb = new WorkItemDataContext();
             var itms = from item in workItemDb.WorkeItems
                        select item;
             // Replacing the whole collection goes through the setter, which raises the change

@@ -43,6 +43,9 @@ namespace WorkTime
             // Every way of leaving the page saves, including Back; there is no separate save
             // button.
             SaveWorkItem();
+            // The running total stops counting off the page; FillSpentTime starts it again on
+            // return.
+            _spentTimeTimer.Stop();
             base.OnNavigatingFrom(e);
         }
 
@@ -103,9 +106,10 @@ namespace WorkTime
                 _workItem.Name = tbxWorkItemName.Text;
                 _workItem.StartDateTicks = dtpStartDate.Value != null ? dtpStartDate.Value.Value.Ticks : 0;
                 _workItem.DueDateTicks = dtpDueDate.Value != null ? dtpDueDate.Value.Value.Ticks : 0;
-                // Hours are parsed as a whole number; "2.5" or other text makes Convert.ToInt32
-                // throw.
-                _workItem.EstimatedTimeTicks = string.IsNullOrWhiteSpace(tbxEstimateTime.Text) ? 0 : new TimeSpan(Convert.ToInt32(tbxEstimateTime.Text), 0, 0).Ticks;
+                // Hours may have a fraction, such as "2.5"; text that is no number keeps the
+                // estimate as it was.
+                double hours;
+                _workItem.EstimatedTimeTicks = string.IsNullOrWhiteSpace(tbxEstimateTime.Text) ? 0 : double.TryParse(tbxEstimateTime.Text, out hours) ? TimeSpan.FromHours(hours).Ticks : _workItem.EstimatedTimeTicks;
                 _workItem.Status = (Status)(lpkStatus.SelectedIndex);
                 // Each picker step is 30 minutes: index 2 is 60 minutes, index 0 turns break
                 // alarms off.
@@ -113,8 +117,8 @@ namespace WorkTime
                 _workItem.CreateLiveTile = tglCreateLiveTile.IsChecked != null ? (bool)tglCreateLiveTile.IsChecked : false;
                 _workItem.EnableCheckOutToastReminder = tglCheckOutToastReminder.IsChecked != null ? (bool)tglCheckOutToastReminder.IsChecked : false;
                 _workItem.SoundName = lpkBreakAlarmSound.SelectedItem.ToString();
-                // This must come before CurrentWorkItemName is set below, because that name is
-                // what marks the item as existing.
+                // An item is new until a row with its ID is stored, whatever name it was opened
+                // with.
                 if (IsNewItem())
                 {
                     _workItemDb.WorkeItems.InsertOnSubmit(_workItem);
@@ -161,8 +165,8 @@ namespace WorkTime
                 var itmss = from item in _workItemDb.WorkeItems
                             where item.Name == CommonData.CurrentWorkItemName
                             select item;
-                // An unknown name falls back to a new entity, but IsNewItem still sees a name, so
-                // that entity is never inserted.
+                // An unknown name falls back to a new entity, which IsNewItem then sees as not
+                // stored, so it is inserted on save.
                 _workItem = itmss.Count() > 0 ? itmss.First() :
                     new WorkItemEntity();
             }
@@ -170,7 +174,7 @@ namespace WorkTime
 
         private bool IsNewItem()
         {
-            return string.IsNullOrEmpty(CommonData.CurrentWorkItemName);
+            return !_workItemDb.WorkeItems.Any(item => item.ID == _workItem.ID);
         }
 
         private void SetCheckInOutButton()
@@ -187,43 +191,44 @@ namespace WorkTime
 
         private void HandleDueTimeReminder()
         {
+            // Each item's reminder is named by its ID, so saving one item leaves the others'.
+            string reminderName = "DueTimeReminder" + _workItem.ID;
             // Despite its name this is 8 hours. The reminder is only scheduled when the due date
             // is more than 8 hours away, and it fires 8 hours before it.
             TimeSpan twoWeeks = new TimeSpan(8, 0, 0);
             // schedule remind 1 working day (8 hours) before the due time
             if (_workItem.DueDateTicks > DateTime.Now.Ticks + twoWeeks.Ticks) {
-                // One fixed name is shared by all items, so saving any item replaces or removes
-                // the reminder set for another.
-                Reminder reminder = new Reminder("DueTimeReminder");
+                Reminder reminder = new Reminder(reminderName);
                 reminder.BeginTime = new DateTime(_workItem.DueDateTicks) - twoWeeks;
                 reminder.Content = "Due time for work: " + _workItem.Name;
                 reminder.NavigationUri = PageUri;
                 reminder.Title = "Due Time Reminder";
-                if (ScheduledActionService.Find("DueTimeReminder") != null) {
+                if (ScheduledActionService.Find(reminderName) != null) {
                     ScheduledActionService.Replace(reminder);
                 }
                 else {
                     ScheduledActionService.Add(reminder);
                 }
             }
-            else if (ScheduledActionService.Find("DueTimeReminder") != null) {
-                ScheduledActionService.Remove("DueTimeReminder");
+            else if (ScheduledActionService.Find(reminderName) != null) {
+                ScheduledActionService.Remove(reminderName);
             }
         }
 
         private void HandleBreakAlarm()
         {
-            // All alarms are cleared every save, whichever item set them, so only the last saved
-            // item's break alarms exist.
+            // Only this item's alarms, named by its ID, are cleared on save, so another item's
+            // break alarms stay.
             var oldAlarms = ScheduledActionService.GetActions<Alarm>();
             foreach (Alarm al in oldAlarms) {
-                ScheduledActionService.Remove(al.Name);
+                if (al.Name.StartsWith("WorkBreakAlarm" + _workItem.ID))
+                    ScheduledActionService.Remove(al.Name);
             }
             if (_workItem.BreakAlarmIntervalInMinutes > 0 && _workItem.Status == Status.Working) {
                 // Four alarms at 1x to 4x the interval, for example at 30, 60, 90 and 120 minutes
                 // for a 30-minute interval.
                 for (int count = 0; count<4; ++count)  {
-                    Alarm alarm = new Alarm("WorkBreakAlarm" + count);
+                    Alarm alarm = new Alarm("WorkBreakAlarm" + _workItem.ID + count);
                     alarm.BeginTime = DateTime.Now + new TimeSpan(0, (int)_workItem.BreakAlarmIntervalInMinutes * (count + 1), 0);
                     alarm.Content = "Stand up and have a rest";
                     // Index 0 keeps the default alarm sound.
@@ -261,7 +266,7 @@ namespace WorkTime
             // Loop through the collection
             foreach (ShellTile tile in ShellTile.ActiveTiles) {
                 // If it's the one we created...
-                if (tile.NavigationUri.ToString().Contains(_workItem.Name)) {
+                if (tile.NavigationUri.ToString() == PageUri.ToString()) {
                     theTile = tile;
                     break;
                 }
@@ -308,9 +313,8 @@ namespace WorkTime
         {
             get
             {
-                // The name is not escaped, so characters such as & or # change how the query
-                // string reads.
-                return new Uri("/WorkItem.xaml?name=" + _workItem.Name, UriKind.Relative);
+                // The name is escaped, so characters such as & or # stay part of it.
+                return new Uri("/WorkItem.xaml?name=" + Uri.EscapeDataString(_workItem.Name), UriKind.Relative);
             }
         }
     }
