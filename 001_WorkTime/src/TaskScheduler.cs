@@ -28,13 +28,14 @@ namespace WorkTime
                 {
                     toast.Title = "Check-in Reminder";
                     toast.Content = String.Format("Work item '{0}'",  workingItem.Name);
-                    // The item name goes into the query string, so the page that opens knows which
-                    // item to show.
-                    toast.NavigationUri = new Uri("/WorkItem.xaml?name=" + workingItem.Name, UriKind.Relative);
+                    // The item name goes into the query string, escaped, so the page that opens knows
+                    // which item to show.
+                    toast.NavigationUri = new Uri("/WorkItem.xaml?name=" + Uri.EscapeDataString(workingItem.Name), UriKind.Relative);
                     toast.Show();
                 }
             }
 
+            dataContext.Dispose();
             NotifyComplete();
         }
     }

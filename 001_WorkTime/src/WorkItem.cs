@@ -92,7 +92,7 @@ namespace WorkTime
         public Int64 StartDateTicks
         {
             get { return _startDate; }
-            set { SetProperty(@"StartDate", ref _startDate, value); }
+            set { SetProperty(@"StartDateTicks", ref _startDate, value); }
         }
 
         [Column]
@@ -113,21 +113,21 @@ namespace WorkTime
         public Int64 DueDateTicks
         {
             get { return _dueDate; }
-            set { SetProperty(@"DueDate", ref _dueDate, value); }
+            set { SetProperty(@"DueDateTicks", ref _dueDate, value); }
         }
 
         [Column]
         public Int64 EstimatedTimeTicks
         {
             get { return _estimatedTime; }
-            set { SetProperty(@"EstimatedTime", ref _estimatedTime, value); }
+            set { SetProperty(@"EstimatedTimeTicks", ref _estimatedTime, value); }
         }
 
         [Column]
         public Int64 SpentTimeTicks
         {
             get { return _spentTime; }
-            set { SetProperty(@"SpentTime", ref _spentTime, value); }
+            set { SetProperty(@"SpentTimeTicks", ref _spentTime, value); }
         }
 
         [Column]
