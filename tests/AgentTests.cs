@@ -34,9 +34,9 @@ namespace Tests
                 phone.Do("open");
                 using (var db = new WorkItemDataContext())
                 {
-                    db.WorkeItems.InsertOnSubmit(new WorkItemEntity { Name = "Report", Status = Status.Working, EnableCheckOutToastReminder = true });
-                    db.WorkeItems.InsertOnSubmit(new WorkItemEntity { Name = "Silent", Status = Status.Working });
-                    db.WorkeItems.InsertOnSubmit(new WorkItemEntity { Name = "Paused", Status = Status.Holding, EnableCheckOutToastReminder = true });
+                    db.WorkItems.InsertOnSubmit(new WorkItemEntity { Name = "Report", Status = Status.Working, EnableCheckOutToastReminder = true });
+                    db.WorkItems.InsertOnSubmit(new WorkItemEntity { Name = "Silent", Status = Status.Working });
+                    db.WorkItems.InsertOnSubmit(new WorkItemEntity { Name = "Paused", Status = Status.Holding, EnableCheckOutToastReminder = true });
                     db.SubmitChanges();
                 }
 

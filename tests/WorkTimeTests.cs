@@ -65,7 +65,7 @@ namespace Tests
                 Assert.Contains("Report", list);
                 Assert.Contains("Review", list);
                 using (var db = new WorkItemDataContext())
-                    Assert.Equal(2, db.WorkeItems.Count());
+                    Assert.Equal(2, db.WorkItems.Count());
             }
         }
 
@@ -83,13 +83,13 @@ namespace Tests
                 Assert.Contains("tbxEstimateTime: [3]", item);
                 Assert.Contains("lpkStatus: < NotStarted >", item);
                 using (var db = new WorkItemDataContext())
-                    Assert.Equal("Ring04", db.WorkeItems.Single().SoundName);
+                    Assert.Equal("Ring04", db.WorkItems.Single().SoundName);
 
                 phone.Do("type tbxEstimateTime 5", "back");
 
                 Assert.Contains("tbxEstimateTime: [5]", Screen(phone.Do("tap Report")));
                 using (var db = new WorkItemDataContext())
-                    Assert.Equal(TimeSpan.FromHours(5).Ticks, db.WorkeItems.Single().EstimatedTimeTicks);
+                    Assert.Equal(TimeSpan.FromHours(5).Ticks, db.WorkItems.Single().EstimatedTimeTicks);
 
                 string list = Screen(phone.Do("type tbxWorkItemName Final", "type tbxEstimateTime 2.5", "back"));
                 Assert.Contains("Final", list);
@@ -128,7 +128,7 @@ namespace Tests
                 Add(phone, "Report", "pick lpkBreakAlarm 2", "pick lpkBreakAlarmSound 1", "tap check-in");
                 string id;
                 using (var db = new WorkItemDataContext())
-                    id = db.WorkeItems.Single().ID;
+                    id = db.WorkItems.Single().ID;
 
                 string start = phone.Do("start");
                 for (int i = 0; i < 4; i++)
@@ -153,7 +153,7 @@ namespace Tests
                 Add(phone, "Review", "date dtpDueDate " + due.AddHours(1).ToString("yyyy-MM-dd HH:mm"));
                 string id;
                 using (var db = new WorkItemDataContext())
-                    id = db.WorkeItems.Single(i => i.Name == "Report").ID;
+                    id = db.WorkItems.Single(i => i.Name == "Report").ID;
 
                 string start = phone.Do("start");
                 Assert.Contains("reminder DueTimeReminder" + id + " at " + due.AddHours(-8).ToString("yyyy-MM-dd HH:mm") + ": Due Time Reminder: \"Due time for work: Report\" -> /WorkItem.xaml?name=Report", start);

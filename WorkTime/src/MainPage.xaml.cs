@@ -50,11 +50,11 @@ namespace WorkTime
             // as this context last cached them.
             workItemDb.Dispose();
             workItemDb = new WorkItemDataContext();
-            var itms = from item in workItemDb.WorkeItems
+            var items = from item in workItemDb.WorkItems
                        select item;
             // Replacing the whole collection goes through the setter, which raises the change
             // events the bound list needs.
-            WorkItems = new ObservableCollection<WorkItemEntity>(itms);
+            WorkItems = new ObservableCollection<WorkItemEntity>(items);
             base.OnNavigatedTo(e);
         }
 

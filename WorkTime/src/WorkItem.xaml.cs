@@ -101,7 +101,7 @@ namespace WorkTime
         private void SaveWorkItem()
         {
             // if it's new page and user don't give a name for the item, don't save it.
-            if (tbxWorkItemName.Text != "New work item")
+            if (tbxWorkItemName.Text != WorkItemEntity.DefaultWorkItemName)
             {
                 _workItem.Name = tbxWorkItemName.Text;
                 _workItem.StartDateTicks = dtpStartDate.Value != null ? dtpStartDate.Value.Value.Ticks : 0;
@@ -121,7 +121,7 @@ namespace WorkTime
                 // with.
                 if (IsNewItem())
                 {
-                    _workItemDb.WorkeItems.InsertOnSubmit(_workItem);
+                    _workItemDb.WorkItems.InsertOnSubmit(_workItem);
                 }
                 // The alarm, reminder and tile handlers run after the save and use the values just
                 // stored.
@@ -137,7 +137,7 @@ namespace WorkTime
         private void FillUxValues()
         {
             tbxWorkItemName.Text = _workItem.Name;
-            pnlWorkItemInformation.Visibility = _workItem.Name == "New work item" ? 
+            pnlWorkItemInformation.Visibility = _workItem.Name == WorkItemEntity.DefaultWorkItemName ? 
                 System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             // A stored 0 becomes DateTime year 1 instead of an empty picker value.
             dtpStartDate.Value = new DateTime(_workItem.StartDateTicks);
@@ -162,19 +162,19 @@ namespace WorkTime
             }
             else
             {
-                var itmss = from item in _workItemDb.WorkeItems
+                var items = from item in _workItemDb.WorkItems
                             where item.Name == CommonData.CurrentWorkItemName
                             select item;
                 // An unknown name falls back to a new entity, which IsNewItem then sees as not
                 // stored, so it is inserted on save.
-                _workItem = itmss.Count() > 0 ? itmss.First() :
+                _workItem = items.Count() > 0 ? items.First() :
                     new WorkItemEntity();
             }
         }
 
         private bool IsNewItem()
         {
-            return !_workItemDb.WorkeItems.Any(item => item.ID == _workItem.ID);
+            return !_workItemDb.WorkItems.Any(item => item.ID == _workItem.ID);
         }
 
         private void SetCheckInOutButton()
@@ -193,13 +193,13 @@ namespace WorkTime
         {
             // Each item's reminder is named by its ID, so saving one item leaves the others'.
             string reminderName = "DueTimeReminder" + _workItem.ID;
-            // Despite its name this is 8 hours. The reminder is only scheduled when the due date
-            // is more than 8 hours away, and it fires 8 hours before it.
-            TimeSpan twoWeeks = new TimeSpan(8, 0, 0);
+            // The reminder is only scheduled when the due date is more than 8 hours away, and it
+            // fires 8 hours before it.
+            TimeSpan oneWorkingDay = new TimeSpan(8, 0, 0);
             // schedule remind 1 working day (8 hours) before the due time
-            if (_workItem.DueDateTicks > DateTime.Now.Ticks + twoWeeks.Ticks) {
+            if (_workItem.DueDateTicks > DateTime.Now.Ticks + oneWorkingDay.Ticks) {
                 Reminder reminder = new Reminder(reminderName);
-                reminder.BeginTime = new DateTime(_workItem.DueDateTicks) - twoWeeks;
+                reminder.BeginTime = new DateTime(_workItem.DueDateTicks) - oneWorkingDay;
                 reminder.Content = "Due time for work: " + _workItem.Name;
                 reminder.NavigationUri = PageUri;
                 reminder.Title = "Due Time Reminder";
@@ -251,7 +251,7 @@ namespace WorkTime
 
         private void tbxWorkItemName_TextChanged(object sender, TextChangedEventArgs e)
         {
-            pnlWorkItemInformation.Visibility = tbxWorkItemName.Text == "New work item" ? 
+            pnlWorkItemInformation.Visibility = tbxWorkItemName.Text == WorkItemEntity.DefaultWorkItemName ? 
                 Visibility.Collapsed : Visibility.Visible;
         }
 
@@ -272,7 +272,7 @@ namespace WorkTime
                 }
             }
             if (_workItem.CreateLiveTile) {
-                StandardTileData StandardTileData = new StandardTileData {
+                StandardTileData tileData = new StandardTileData {
                     Title = _workItem.Name,
                     BackContent = _workItem.Status.ToString()
                 };
@@ -280,11 +280,11 @@ namespace WorkTime
                 if (theTile == null) {
                     // The tile link holds the name, and opening it passes that name back through
                     // the query string to OnNavigatedTo.
-                    ShellTile.Create(PageUri, StandardTileData);
+                    ShellTile.Create(PageUri, tileData);
                 }
                 else {
 
-                    theTile.Update(StandardTileData);
+                    theTile.Update(tileData);
                 }
             }
             else {

@@ -17,7 +17,7 @@ namespace WorkTime
             var toast = new ShellToast();
 
             var workingItems = from item 
-                               in dataContext.WorkeItems
+                               in dataContext.WorkItems
                                select item;
 
             foreach (WorkItemEntity workingItem in workingItems)

@@ -11,7 +11,7 @@ namespace WorkTime
         /// same context.
         /// </summary>
         private const string c_dbConnectionString = "Data Source=isostore:/WorkItems.sdf";
-        public Table<WorkItemEntity> WorkeItems;
+        public Table<WorkItemEntity> WorkItems;
 
         public WorkItemDataContext(): base(c_dbConnectionString)
         {
