@@ -162,12 +162,12 @@ namespace FlickrPhotos
             {
                 // Add throws if an action with the same name already exists, so any old one is
                 // removed first.
-                var oldTask = ScheduledActionService.Find("Periodic");
+                var oldTask = ScheduledActionService.Find(PhotoUpdaterAgent.UpdateAgentName);
                 if (oldTask != null)
                 {
-                    ScheduledActionService.Remove("Periodic");
+                    ScheduledActionService.Remove(PhotoUpdaterAgent.UpdateAgentName);
                 }
-                var task = new Microsoft.Phone.Scheduler.PeriodicTask("Periodic");
+                var task = new Microsoft.Phone.Scheduler.PeriodicTask(PhotoUpdaterAgent.UpdateAgentName);
 
                 task.Description = "Periodic";
                 // 14 days from the time the page is built.
@@ -175,15 +175,15 @@ namespace FlickrPhotos
                 ScheduledActionService.Add(task);
                 Log.Debug("Added ScheduledTask");
 
-                var oldIdleTask = ScheduledActionService.Find("Idle");
+                var oldIdleTask = ScheduledActionService.Find(PhotoUpdaterAgent.DownloadAgentName);
                 if (oldIdleTask != null)
                 {
-                    ScheduledActionService.Remove("Idle");
+                    ScheduledActionService.Remove(PhotoUpdaterAgent.DownloadAgentName);
                 }
 
                 // The idle download agent is a ResourceIntensiveTask; the periodic task drives
                 // tile and wallpaper updates.
-                var idleTask = new Microsoft.Phone.Scheduler.ResourceIntensiveTask("Idle");
+                var idleTask = new Microsoft.Phone.Scheduler.ResourceIntensiveTask(PhotoUpdaterAgent.DownloadAgentName);
                 idleTask.Description = "Idle";
                 idleTask.ExpirationTime = DateTime.Now.AddDays(14);
                 ScheduledActionService.Add(idleTask);
@@ -258,9 +258,9 @@ namespace FlickrPhotos
                 emailComposeTask.Body = GetDeviceInfo() + "\r\n\r\n" + Log.ReadLogFile().Replace("\n", "\r\n");
                 emailComposeTask.Show();
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
-                MessageBox.Show(exx.StackTrace, exx.Message, MessageBoxButton.OK);
+                MessageBox.Show(ex.StackTrace, ex.Message, MessageBoxButton.OK);
             }
         }
 

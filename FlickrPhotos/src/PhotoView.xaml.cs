@@ -269,7 +269,6 @@ namespace FlickrPhotos
             try
             {
                 var imageItem = ImageManager.Instance.GetCurrentItem();
-                var localPath = imageItem.LocalPath;
 
                 if (bitmapImage != null)
                 {

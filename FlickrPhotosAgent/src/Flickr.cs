@@ -46,7 +46,7 @@ namespace FlickrPhotos
                                 FarmId = item.Attribute("farm").Value,
                                 Title = item.Attribute("title").Value,
                             };
-                callback(query.ToList().ToArray(), null);
+                callback(query.ToArray(), null);
             }
             catch (Exception ex)
             {

@@ -104,12 +104,12 @@ namespace FlickrPhotos
 					{
 						foreach(string line in text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
 						{
-							string[] ss = line.Split('\r');
+							string[] fields = line.Split('\r');
 							// Lines without exactly five fields are skipped, so titles containing
 							// '\r' or '\n' are dropped on reload.
-							if (ss.Length == 5)
+							if (fields.Length == 5)
 							{
-								ImageItem item = new ImageItem(ss[0],ss[1],ss[2],ss[3],ss[4]);
+								ImageItem item = new ImageItem(fields[0],fields[1],fields[2],fields[3],fields[4]);
 								if (!imageList.Contains(item))
 								{
 									imageList.Add(item);
@@ -157,11 +157,11 @@ namespace FlickrPhotos
 			lock (imageList)
 			{
 				var sb = new StringBuilder();
-				foreach (var n in imageList)
+				foreach (var item in imageList)
 				{
 					// Field order here must match the constructor order used by Load: title, user,
 					// thumbnail, local path, original.
-					sb.Append(string.Format("{0}\r{1}\r{2}\r{3}\r{4}\n", n.Title, n.UserId, n.ThumbnailUrl, n.LocalPath, n.OriginalUrl));
+					sb.Append(string.Format("{0}\r{1}\r{2}\r{3}\r{4}\n", item.Title, item.UserId, item.ThumbnailUrl, item.LocalPath, item.OriginalUrl));
 				}
 				FileHelper.WriteFile(Log.ImageListFile, sb.ToString());
 				Log.Debug("ImageList saved {0}", imageList.Count);

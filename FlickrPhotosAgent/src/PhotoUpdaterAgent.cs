@@ -67,7 +67,7 @@ namespace FlickrPhotos
 
             Log.SetPeriodicAgentStatus(startTime.ToString());
 
-            string ex = string.Empty;
+            string error = string.Empty;
             try
             {
                 TileHelper.Update();
@@ -75,10 +75,10 @@ namespace FlickrPhotos
             catch (Exception e)
             {
                 Log.Debug(e.Message + e.StackTrace);
-                ex = e.Message;
+                error = e.Message;
             }
 
-            Log.Add("[{0}]NotifyComplete({1}ms){2}", taskName, (DateTime.Now - startTime).TotalMilliseconds, ex);
+            Log.Add("[{0}]NotifyComplete({1}ms){2}", taskName, (DateTime.Now - startTime).TotalMilliseconds, error);
             NotifyComplete();
         }
 
@@ -98,9 +98,7 @@ namespace FlickrPhotos
         public void UpdateWallpaper()
         {
             // LockScreenサービスが使われているかチェック
-            bool isProvidedByCurrentApplication = LockScreenManager.IsProvidedByCurrentApplication;
-
-            if (isProvidedByCurrentApplication)
+            if (LockScreenManager.IsProvidedByCurrentApplication)
             {
                 string currentWallpaper = string.Empty;
                 string currentFileName = string.Empty;
